@@ -26,6 +26,7 @@ namespace SOLNOTEC.Devices
 		private bool _isOnline;
 		private bool _hasEvents = true;
 		internal int eventStreamId;
+		internal int pollCadence;
 		private Action<string> OnConsole;
 		private SOLNOTECHttp StatusHttp;
 		private SOLNOTECHttp EventsHttp;
@@ -165,7 +166,7 @@ namespace SOLNOTEC.Devices
 			this.EventsHttp = null;
 			this.StatusHttp?.Dispose();
 			this.StatusHttp = new SOLNOTECHttp(false, true) { onConsole = this.OnConsole, onException = this.Owner.onException };
-			this.StatusHttp.Link($"http://{this.Address}:{this.Port}", 5, "application/json");
+			this.StatusHttp.Link($"http://{this.Address}:{this.Port}/api/v1/", 5, "application/json");
 		}
 
 		/// <summary>
@@ -193,7 +194,40 @@ namespace SOLNOTEC.Devices
 			if (Light != null)
 				Light.Address = address;
 			if (this.isPaired)
-				Owner.persistBackup(this);
+				Owner.rememberToken(this);
+		}
+
+		/// <summary>
+		/// Applies a stored token; an empty one leaves the current token
+		/// </summary>
+		/// <param name="token">stored token</param>
+		internal void Reconcile(string token)
+		{
+			this.OnConsole?.Invoke("reconcile():" + this.Address);
+			if (!string.IsNullOrEmpty(token))
+				this.Token = token;
+		}
+
+		/// <summary>
+		/// Refreshes the attributes, then starts the event stream
+		/// </summary>
+		internal void Update()
+		{
+			this.OnConsole?.Invoke("update():" + this.Address);
+			getAllAttributes();
+			getEvents();
+		}
+
+		/// <summary>
+		/// Forgets which devices were handed out, so getAllBaseDevices hands out every device again
+		/// </summary>
+		internal void Retire()
+		{
+			this.OnConsole?.Invoke("retire():" + this.Address);
+			lock (listLock)
+			{
+				NotifyQueue.Clear();
+			}
 		}
 
 		/// <summary>
@@ -260,7 +294,7 @@ namespace SOLNOTEC.Devices
 					this.Token = string.Empty;
 					EventsHttp?.closeStream();
 					this.setOnline(false);
-					this.Owner.persistBackup(this);
+					this.Owner.rememberToken(this);
 					this.Owner.onError?.Invoke($"Device {this.Name} Unauthorized: @{this.Address}, repair is required");
 					return false;
 			}
@@ -303,7 +337,7 @@ namespace SOLNOTEC.Devices
 				// The light's text form is captured before the new state is applied, so a change
 				// shows up as a difference in ToString and only a real change is reported.
 				string oldLightStatus = this.Light.ToString();
-				this.Light.consumeState(jsonReply["state"] as JObject, jsonEffects?.Value<string>("select"));
+				this.Light.updateState(jsonReply["state"] as JObject, jsonEffects?.Value<string>("select"));
 				this.consumeEffectsList(saved);
 				this.setOnline(true);
 				// A freshly created light is not reported here; it reaches the owner through
@@ -405,7 +439,7 @@ namespace SOLNOTEC.Devices
 				isProcessed = NotifyQueue.Contains(device);
 			}
 			if (isProcessed)
-				this.Owner.processDevice(device);
+				this.Owner.handleUpdate(device);
 		}
 
 		/// <summary>
@@ -450,8 +484,8 @@ namespace SOLNOTEC.Devices
 			{
 				this.EventsHttp?.Dispose();
 				this.EventsHttp = new SOLNOTECHttp(false, true) { onException = this.Owner.onException };
-				this.EventsHttp.Link($"http://{this.Address}:{this.Port}", 10, "application/json");
-				if (this.EventsHttp.openStream(Token + "/", onChunk, onStreamClose, 0))
+				this.EventsHttp.Link($"http://{this.Address}:{this.Port}/api/v1/", 10, "application/json");
+				if (this.EventsHttp.openStream(Token + "/events?id=1,2", onChunk, onStreamClose, 0))
 					return;
 				HttpStatusCode statusCode = this.EventsHttp.Response?.StatusCode ?? HttpStatusCode.BadGateway;
 				this.OnConsole?.Invoke($"Event Stream closeen on Device: @{Address}, response: {(int)statusCode}");
@@ -500,7 +534,7 @@ namespace SOLNOTEC.Devices
 					switch ((eventType ?? string.Empty).Trim())
 					{
 						case "stateEvent":
-							this.Light.consumeStatus(cid, chunk["value"]);
+							this.Light.updateValue(cid, chunk["value"]);
 							break;
 						case "layoutEvent":
 							// Layout attribute 1 carries the panel count, which is applied
@@ -517,7 +551,7 @@ namespace SOLNOTEC.Devices
 					getAllAttributes();
 					// The controller itself is reported after a reload because its name, model or
 					// firmware may have changed.
-					this.Owner.processDevice(this);
+					this.Owner.handleCreate(this);
 				}
 				if (Light.ToString() != oldLightStatus)
 					this.notify(Light);
@@ -555,7 +589,7 @@ namespace SOLNOTEC.Devices
 				return false;
 			if (Light == null) return true;
 			string oldStatus = Light.ToString();
-			this.Light.consumeEffect(effect);
+			this.Light.startEffect(effect);
 			if (Light.ToString() != oldStatus)
 				this.notify(Light);
 			return true;

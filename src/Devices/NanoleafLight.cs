@@ -66,6 +66,11 @@ namespace SOLNOTEC.Devices
 		{
 			effect = n;
 		}
+		private int panels;
+		public int PanelCount
+		{
+			get { return panels; }
+		}
 		public override string ToString()
 		{
 			return String.Format(
@@ -200,6 +205,15 @@ namespace SOLNOTEC.Devices
 		{
 			SOLNOTECLightMode m = Mode; T = n; Mode = m;
 		}
+		internal void consumeStatus(string n)
+		{
+			onConsole?.Invoke("NanoleafLight.consumeStatus: " + ID + " panels " + n);
+			int p;
+			if (Int32.TryParse(n, out p))
+			{
+				panels = p;
+			}
+		}
 		// Control
 		internal void startEffect(string n)
 		{
@@ -213,13 +227,13 @@ namespace SOLNOTEC.Devices
 		{
 			onConsole?.Invoke("NanoleafLight.setOn: " + ID);
 			isOn = true; I = level;
-			Controller.putState(new JObject() { { "on", valueObject(true) } });
+			Controller.setOnState(new JObject() { { "on", valueObject(true) } });
 		}
 		public override void setOff()
 		{
 			onConsole?.Invoke("NanoleafLight.setOff: " + ID);
 			isOn = false; I = 0;
-			Controller.putState(new JObject() { { "on", valueObject(false) } });
+			Controller.setOnState(new JObject() { { "on", valueObject(false) } });
 		}
 		public void setToggle()
 		{
@@ -239,7 +253,7 @@ namespace SOLNOTEC.Devices
 			else
 			{
 				level = I;
-				Controller.putState(withLevel(new JObject()));
+				Controller.setOnState(withLevel(new JObject()));
 			}
 		}
 		public override void setH()
@@ -289,7 +303,7 @@ namespace SOLNOTEC.Devices
 			Mode = SOLNOTECLightMode.hsv;
 			setIsEffect(false);
 			setEffect("(None)");
-			Controller.putState(withLevel(new JObject()
+			Controller.setOnState(withLevel(new JObject()
 			{
 				{ "hue", valueObject((int)Math.Round(H * 360.0)) },
 				{ "sat", valueObject((int)Math.Round(S * 100.0)) }
@@ -307,7 +321,7 @@ namespace SOLNOTEC.Devices
 			setIsEffect(false);
 			setEffect("(None)");
 			int k = (int)Math.Max(cct.min, Math.Min(cct.max, T));
-			Controller.putState(withLevel(new JObject()
+			Controller.setOnState(withLevel(new JObject()
 			{
 				{ "ct", valueObject(k) }
 			}));

@@ -123,7 +123,7 @@ namespace SOLNOTEC.Devices
             this.pairing.onConsole = console;
             foreach (NanoleafController controller in this.Controllers)
             {
-                controller.setConsole(console);
+                controller.setDebug(console);
             }
         }
 
@@ -418,7 +418,7 @@ namespace SOLNOTEC.Devices
                 if (controller == null)
                 {
                     controller = new NanoleafController(this, serial, ip, port, name, model, firmware);
-                    controller.setConsole(this.onConsole);
+                    controller.setDebug(this.onConsole);
                     this.controllers.Add(controller);
                     // The token is applied while lockControllers is still held. storedToken takes
                     // the same lock again, which works because C# monitors are re-entrant.
@@ -426,7 +426,7 @@ namespace SOLNOTEC.Devices
                     return;
                 }
             }
-            controller.Update(serial, ip, port);
+            controller.changeAddress(serial, ip, port);
             // A controller that is already paired keeps its current token. Only unpaired ones are
             // offered the stored token.
             if (!controller.isPaired)
@@ -524,7 +524,7 @@ namespace SOLNOTEC.Devices
                     {
                         // A successful pair must be persisted before refreshing. rememberToken
                         // with a non-empty token raises onTokens and does not restart pairing.
-                        if (candidate.pair())
+                        if (candidate.Pair())
                         {
                             this.rememberToken(candidate);
                             candidate.Retire();
@@ -553,7 +553,7 @@ namespace SOLNOTEC.Devices
         internal void handleCreate(NanoleafController controller)
         {
             this.onConsole?.Invoke($"SOLNOTECNanoleaf Controller '{controller}'");
-            foreach (SOLNOTECBaseDevice device in controller.GetDevices())
+            foreach (SOLNOTECBaseDevice device in controller.getAllBaseDevices())
             {
                 this.handleCreate(device);
             }
