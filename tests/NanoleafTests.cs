@@ -45,7 +45,7 @@ namespace SOLNOTEC.Tests
 
 		private NanoleafController link(string tokens, params string[] addresses)
 		{
-			nanoleaf = new SOLNOTECNanoleaf() { discoverySeconds = 1, tokens = tokens };
+			nanoleaf = new SOLNOTECNanoleaf() { discoverySeconds = 2, tokens = tokens };
 			nanoleaf.onConsole = line => report("console " + line);
 			nanoleaf.onAdd = d => { lock (reports) added.Add(d); report("add " + d.ID); };
 			nanoleaf.onUpdate = d => report("update " + d);
@@ -79,6 +79,13 @@ namespace SOLNOTEC.Tests
 		private NanoleafController linkPaired()
 		{
 			return link("127.0.0.1=" + pair());
+		}
+
+		// Waits until the stand-in's event echoes stop coming, so they cannot overwrite a value a test sets.
+		private void settle()
+		{
+			for (int count = -1; count != reports.Count; Thread.Sleep(200))
+				lock (reports) count = reports.Count;
 		}
 
 		private static void waitFor(Func<bool> condition, int seconds = 5)
@@ -154,6 +161,7 @@ namespace SOLNOTEC.Tests
 			Assert.True(device.on);
 			light.setToggle();
 			Assert.False(device.on);
+			settle();
 			light.I = 0.57;
 			light.setI();
 			Assert.Equal((true, 57), (device.on, device.brightness));
@@ -169,6 +177,7 @@ namespace SOLNOTEC.Tests
 			light.B = 1;
 			light.setRGB();
 			Assert.Equal((240, 100, "hs"), (device.hue, device.sat, device.colorMode));
+			settle();
 			light.I = 0;
 			light.setI();
 			Assert.False(device.on);

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace SOLNOTEC.Support
 {
@@ -132,7 +131,8 @@ namespace SOLNOTEC.Support
             {
                 stream = cancel;
             }
-            Task.Run(() => read(response, onChunk, onClose, cancel));
+            // a thread of its own: the reader blocks for as long as the stream is open
+            new Thread(() => read(response, onChunk, onClose, cancel)) { IsBackground = true }.Start();
             return true;
         }
 

@@ -91,9 +91,6 @@ namespace SOLNOTEC.Stubs
 			_profile.AddProperty("serial", serialNo);
 			_mdns.Start();
 			_discovery.Advertise(_profile);
-			ServiceDiscovery discovery = _discovery;
-			ServiceProfile profile = _profile;
-			Task.Run(() => { try { discovery.Announce(profile); } catch (Exception) { } });	// Announce waits 1 s between its two sends
 		}
 
 		/// <summary>Stops answering: closes the listener, ends all event streams, unadvertises</summary>
