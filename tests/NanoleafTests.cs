@@ -211,6 +211,9 @@ namespace SOLNOTEC.Tests
 		public void RefreshReportsAgainAndAStoppedDeviceGoesUnavailable()
 		{
 			var controller = linkPaired();
+			added.Clear();
+			nanoleaf.Refresh();
+			Assert.Equal(4, added.Count);
 			device.closeStreams();
 			waitFor(() => !controller.isListening);
 			added.Clear();

@@ -455,10 +455,9 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("SOLNOTECNanoleaf Health Refresh");
             foreach (NanoleafController lamp in this.Controllers)
             {
-                // Zero makes the next increment give 1, not a multiple of cStreamCheck. This
-                // resets the phase, but a listening controller is still not forced through on this
-                // pass.
-                lamp.pollCadence = 0; // mark every device overdue independently.
+                // The next increment gives cStreamCheck, so a listening controller is forced
+                // through on this pass.
+                lamp.pollCadence = cStreamCheck - 1; // mark every device overdue independently.
             }
             this.polling.PollNow();
         }
