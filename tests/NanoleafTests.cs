@@ -124,6 +124,7 @@ namespace SOLNOTEC.Tests
 			waitFor(() => controller.isPaired, 15);
 			Assert.Equal(controller.Token, device.tokens.Single());
 			waitFor(() => reported("tokens " + device.id + "=" + controller.Token + ";127.0.0.1=" + controller.Token));
+			waitFor(() => added.Count == 4);
 			Assert.Equal(new[] { "Shapes 4D5E", "Shapes 4D5E,Sunset", "Shapes 4D5E,Northern Lights", "Shapes 4D5E,Forest" }, added.Select(d => d.Name));
 		}
 
