@@ -11,17 +11,17 @@ namespace SOLNOTEC.Devices
 		public const int kelvinMin = 1200;
 		public const int kelvinMax = 6500;
 		// Init
-		internal NanoleafLight(NanoleafController ns)
+		internal NanoleafLight(NanoleafController controller)
 		{
-			setController(ns);
-			ID = ns.Serial != String.Empty ? ns.Serial : ns.DeviceId != String.Empty ? ns.DeviceId : ns.Address;
-			MAC = ns.DeviceId;
-			SerialNumber = ns.Serial;
-			Name = ns.Name;
-			Address = ns.Address;
+			setController(controller);
+			ID = controller.Serial != String.Empty ? controller.Serial : controller.DeviceId != String.Empty ? controller.DeviceId : controller.Address;
+			MAC = controller.DeviceId;
+			SerialNumber = controller.Serial;
+			Name = controller.Name;
+			Address = controller.Address;
 			Manufacturer = "Nanoleaf";
-			Model = ns.Model == String.Empty ? "Light" : ns.Model;
-			FirmwareVersion = ns.Firmware;
+			Model = controller.Model == String.Empty ? "Light" : controller.Model;
+			FirmwareVersion = controller.Firmware;
 			IScale.deviceMin = 0.0;
 			IScale.deviceMax = 100.0;
 			SScale.deviceMin = 0.0;
@@ -42,9 +42,9 @@ namespace SOLNOTEC.Devices
 		{
 			get { return controller; }
 		}
-		private void setController(NanoleafController ns)
+		private void setController(NanoleafController value)
 		{
-			controller = ns;
+			controller = value;
 		}
 		// Properties
 		private bool effectActive;
@@ -52,9 +52,9 @@ namespace SOLNOTEC.Devices
 		{
 			get { return effectActive; }
 		}
-		private void setIsEffect(bool n)
+		private void setIsEffect(bool value)
 		{
-			effectActive = n;
+			effectActive = value;
 		}
 		private string effect = String.Empty;
 		public string Effect
@@ -62,9 +62,9 @@ namespace SOLNOTEC.Devices
 			get { return effect; }
 		}
 
-		internal void setEffect(string n)
+		internal void setEffect(string value)
 		{
-			effect = n;
+			effect = value;
 		}
 		private int panels;
 		public int PanelCount
@@ -96,32 +96,31 @@ namespace SOLNOTEC.Devices
 		}
 		// Feedback
 		private double level = 1.0;
-		internal void updateState(JObject o, string n)
+		internal void updateState(JObject state, string selected)
 		{
 			onConsole?.Invoke("NanoleafLight.feedback: " + ID);
 			try
 			{
-				if (n != null)
+				if (selected != null)
 				{
-					setEffect(n);
+					setEffect(selected);
 				}
-				if (o != null)
+				if (state != null)
 				{
-					int minK, maxK;
-					JObject d = o["ct"] as JObject;
-					minK = d?.Value<int?>("min") ?? 0;
-					maxK = d?.Value<int?>("max") ?? 0;
+					JObject ct = state["ct"] as JObject;
+					int minK = ct?.Value<int?>("min") ?? 0;
+					int maxK = ct?.Value<int?>("max") ?? 0;
 					if (minK >= 1000 && maxK > minK)
 					{
 						cct = new SOLNOTECRange() { min = minK, max = maxK };
 					}
 
-					{ updateValue(2, (o["brightness"] as JObject)?["value"]); }
-					{ updateValue(3, (o["hue"] as JObject)?["value"]); }
-					{ updateValue(4, (o["sat"] as JObject)?["value"]); }
-					{ updateValue(5, d?["value"]); }
-					{ updateValue(6, o["colorMode"]); }
-					{ updateValue(1, (o["on"] as JObject)?["value"]); }
+					updateValue(2, (state["brightness"] as JObject)?["value"]);
+					updateValue(3, (state["hue"] as JObject)?["value"]);
+					updateValue(4, (state["sat"] as JObject)?["value"]);
+					updateValue(5, ct?["value"]);
+					updateValue(6, state["colorMode"]);
+					updateValue(1, (state["on"] as JObject)?["value"]);
 				}
 			}
 			catch (Exception e)
@@ -129,46 +128,46 @@ namespace SOLNOTEC.Devices
 				onException?.Invoke("NanoleafLight.feedback: " + ID, e);
 			}
 		}
-		internal void updateValue(int i, JToken t)
+		internal void updateValue(int attribute, JToken value)
 		{
-			if ((t == null) || (t.Type == JTokenType.Null))
+			if ((value == null) || (value.Type == JTokenType.Null))
 			{
 				return;
 			}
 
 			onConsole?.Invoke(String.Format(
 				"NanoleafLight.feedback: {0} [{1}] {2}",
-				ID, i, t
+				ID, attribute, value
 			));
 			try
 			{
-				switch (i)
+				switch (attribute)
 				{
 					case 1:
-						isOn = (bool)t;
+						isOn = (bool)value;
 						break;
 					case 2:
-						int v = (int)t;
-						if (v > 0) level = IScale.fromDevice(v);
+						int brightness = (int)value;
+						if (brightness > 0) level = IScale.fromDevice(brightness);
 						break;
 					case 3:
-						setHue((int)t / 360.0);
+						setHue((int)value / 360.0);
 						break;
 					case 4:
-						setSaturation((int)t / 100.0);
+						setSaturation((int)value / 100.0);
 						break;
 					case 5:
-						int k = (int)t;
-						if (k >= 1000) setTemperature(k);
+						int kelvin = (int)value;
+						if (kelvin >= 1000) setTemperature(kelvin);
 						break;
 					case 6:
-						string m = (string)t ?? String.Empty;
-						setIsEffect(m == "effect");
-						if (m == "ct")
+						string colorMode = (string)value ?? String.Empty;
+						setIsEffect(colorMode == "effect");
+						if (colorMode == "ct")
 						{
 							Mode = SOLNOTECLightMode.cct;
 						}
-						else if (m == "hs")
+						else if (colorMode == "hs")
 						{
 							Mode = SOLNOTECLightMode.hsv;
 						}
@@ -187,38 +186,38 @@ namespace SOLNOTEC.Devices
 				onException?.Invoke(
 					String.Format(
 						"NanoleafLight.feedback: {0} [{1}]",
-						ID, i
+						ID, attribute
 					),
 					e
 				);
 			}
 		}
-		private void setHue(double n)
+		private void setHue(double value)
 		{
-			SOLNOTECLightMode m = Mode; H = Math.Max(0.0, Math.Min(1.0, n)); Mode = m;
+			SOLNOTECLightMode mode = Mode; H = Math.Max(0.0, Math.Min(1.0, value)); Mode = mode;
 		}
-		private void setSaturation(double n)
+		private void setSaturation(double value)
 		{
-			SOLNOTECLightMode m = Mode; S = Math.Max(0.0, Math.Min(1.0, n)); Mode = m;
+			SOLNOTECLightMode mode = Mode; S = Math.Max(0.0, Math.Min(1.0, value)); Mode = mode;
 		}
-		private void setTemperature(int n)
+		private void setTemperature(int value)
 		{
-			SOLNOTECLightMode m = Mode; T = n; Mode = m;
+			SOLNOTECLightMode mode = Mode; T = value; Mode = mode;
 		}
-		internal void consumeStatus(string n)
+		internal void consumeStatus(string panelCount)
 		{
-			onConsole?.Invoke("NanoleafLight.consumeStatus: " + ID + " panels " + n);
-			int p;
-			if (Int32.TryParse(n, out p))
+			onConsole?.Invoke("NanoleafLight.consumeStatus: " + ID + " panels " + panelCount);
+			int count;
+			if (Int32.TryParse(panelCount, out count))
 			{
-				panels = p;
+				panels = count;
 			}
 		}
 		// Control
-		internal void startEffect(string n)
+		internal void startEffect(string effect)
 		{
-			onConsole?.Invoke("NanoleafLight.startEffect: " + ID + " " + n + " started");
-			setEffect(n);
+			onConsole?.Invoke("NanoleafLight.startEffect: " + ID + " " + effect + " started");
+			setEffect(effect);
 			setIsEffect(true);
 			isOn = true;
 			I = level;
@@ -287,9 +286,9 @@ namespace SOLNOTEC.Devices
 				"NanoleafLight.setRGB: {0} {1} {2} {3}",
 				ID, R, G, B
 			));
-			double i = I;
+			double intensity = I;
 			RGBtoHSV(this);
-			I = i;
+			I = intensity;
 			applyHSV();
 		}
 
@@ -320,28 +319,28 @@ namespace SOLNOTEC.Devices
 			Mode = SOLNOTECLightMode.cct;
 			setIsEffect(false);
 			setEffect("(None)");
-			int k = (int)Math.Max(cct.min, Math.Min(cct.max, T));
+			int kelvin = Math.Max(cct.min, Math.Min(cct.max, T));
 			Controller.setOnState(withLevel(new JObject()
 			{
-				{ "ct", valueObject(k) }
+				{ "ct", valueObject(kelvin) }
 			}));
 		}
 		// Level and transition (duration in seconds)
-		private JObject withLevel(JObject s)
+		private JObject withLevel(JObject state)
 		{
-			JObject b = valueObject((int)Math.Max(1, Math.Min(100, IScale.toDevice(level))));
-			if (TT >= 1000) b["duration"] = (int)(TT / 1000);
-			s["brightness"] = b;
+			JObject brightness = valueObject((int)Math.Max(1, Math.Min(100, IScale.toDevice(level))));
+			if (TT >= 1000) brightness["duration"] = TT / 1000;
+			state["brightness"] = brightness;
 			if (!isOn) // turn on immediately
 			{
-				s["on"] = valueObject(true);
+				state["on"] = valueObject(true);
 			}
 			isOn = true; I = level;
-			return s;
+			return state;
 		}
-		private static JObject valueObject(JToken n)
+		private static JObject valueObject(JToken value)
 		{
-			return new JObject() { { "value", n } };
+			return new JObject() { { "value", value } };
 		}
 	}
 }
