@@ -380,7 +380,6 @@ namespace SOLNOTEC.Devices
 			// one NanoleafEffect.
 			list = list.Where(x => x != null).Distinct().ToList();
 			this.OnConsole?.Invoke($"consumeEffectsList():{Address},{list.Count}");
-			bool isNew;
 			List<NanoleafEffect> changedEffects = new List<NanoleafEffect>();
 			lock (listLock)
 			{
@@ -392,13 +391,13 @@ namespace SOLNOTEC.Devices
 				}
 				foreach (var effect in _Effects)
 				{
-					isNew = list.Contains(effect.Effect);
-					if (effect.isSaved != isNew)
+					bool isListed = list.Contains(effect.Effect);
+					if (effect.isSaved != isListed)
 					{
-						effect.reSaved(isNew);
+						effect.reSaved(isListed);
 						// A re-saved effect is only available while the controller is online, the
 						// same rule setOnline applies.
-						effect.isAvailable = (isNew && this.isOnline);
+						effect.isAvailable = (isListed && this.isOnline);
 						changedEffects.Add(effect);
 					}
 				}
@@ -523,11 +522,11 @@ namespace SOLNOTEC.Devices
 			if (Light == null || string.IsNullOrWhiteSpace(thisEvent)) return;
 			try
 			{
-				var eventControllerJson = JObject.Parse(thisEvent)["events"] as JArray;
-				if (eventControllerJson == null) return;
+				var events = JObject.Parse(thisEvent)["events"] as JArray;
+				if (events == null) return;
 				string oldLightStatus = this.Light.ToString();
 				bool requestApply = false;
-				foreach (var chunk in eventControllerJson.OfType<JObject>())
+				foreach (var chunk in events.OfType<JObject>())
 				{
 					// A missing "attr" is read as 0.
 					int cid = chunk.Value<int?>("attr").GetValueOrDefault();

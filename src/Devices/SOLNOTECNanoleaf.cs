@@ -275,10 +275,10 @@ namespace SOLNOTEC.Devices
                     this.Discover();
                     // Only paired controllers are refreshed here. Unpaired ones are left to the
                     // pairing cycle that reportHealth starts.
-                    foreach (NanoleafController line in this.Controllers.Where(controller => controller.isPaired))
+                    foreach (NanoleafController controller in this.Controllers.Where(lamp => lamp.isPaired))
                     {
-                        line.Retire();
-                        line.Update();
+                        controller.Retire();
+                        controller.Update();
                     }
                 }
 
@@ -363,7 +363,7 @@ namespace SOLNOTEC.Devices
                 {
                     // The mDNS "id" record becomes the device id and "serial" is passed in the
                     // firmware position. A missing or zero port falls back to defaultPort.
-                    this.upsert(mdns.Txt.TryGetValue("id", out var serial) ? serial : String.Empty, mdns.Address ?? String.Empty, mdns.Port > 0 ? mdns.Port : defaultPort, mdns.Name ?? String.Empty, mdns.Txt.TryGetValue("model", out var model) ? model : String.Empty, mdns.Txt.TryGetValue("serial", out var alt) ? alt : String.Empty);
+                    this.upsert(mdns.Txt.TryGetValue("id", out var id) ? id : String.Empty, mdns.Address ?? String.Empty, mdns.Port > 0 ? mdns.Port : defaultPort, mdns.Name ?? String.Empty, mdns.Txt.TryGetValue("model", out var model) ? model : String.Empty, mdns.Txt.TryGetValue("serial", out var serial) ? serial : String.Empty);
                 }
 
                 // add configured targets as well.
@@ -397,9 +397,9 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Creates a controller or updates an existing one and applies any stored token.
         /// </summary>
-        void upsert(String serial, String ip, int port, String name, String model, String firmware)
+        void upsert(String deviceId, String ip, int port, String name, String model, String firmware)
         {
-            this.onConsole?.Invoke($"SOLNOTECNanoleaf upsert serial={serial}, ip={ip} port={port} name='{name}' model={model} firmware={firmware}");
+            this.onConsole?.Invoke($"SOLNOTECNanoleaf upsert serial={deviceId}, ip={ip} port={port} name='{name}' model={model} firmware={firmware}");
             // Services that resolved no address are ignored, because the address is the fallback
             // identity.
             if (ip == String.Empty)
@@ -412,12 +412,12 @@ namespace SOLNOTEC.Devices
             lock (this.lockControllers)
             {
                 // A device-id match wins over an address match, so a controller whose IP changed
-                // is updated in place instead of being duplicated. An empty serial only ever
+                // is updated in place instead of being duplicated. An empty device id only ever
                 // matches by address.
-                controller = this.controllers.FirstOrDefault(potential => serial != String.Empty && potential.DeviceId == serial) ?? this.controllers.FirstOrDefault(potential => potential.Address == ip);
+                controller = this.controllers.FirstOrDefault(potential => deviceId != String.Empty && potential.DeviceId == deviceId) ?? this.controllers.FirstOrDefault(potential => potential.Address == ip);
                 if (controller == null)
                 {
-                    controller = new NanoleafController(this, serial, ip, port, name, model, firmware);
+                    controller = new NanoleafController(this, deviceId, ip, port, name, model, firmware);
                     controller.setDebug(this.onConsole);
                     this.controllers.Add(controller);
                     // The token is applied while lockControllers is still held. storedToken takes
@@ -426,7 +426,7 @@ namespace SOLNOTEC.Devices
                     return;
                 }
             }
-            controller.changeAddress(serial, ip, port);
+            controller.changeAddress(deviceId, ip, port);
             // A controller that is already paired keeps its current token. Only unpaired ones are
             // offered the stored token.
             if (!controller.isPaired)
