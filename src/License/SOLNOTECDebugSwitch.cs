@@ -18,27 +18,27 @@ namespace SOLNOTEC.License
 		{
 			get { return active; }
 		}
-		private void setActive(bool n)
+		private void setActive(bool value)
 		{
-			active = n;
+			active = value;
 		}
 		private SOLNOTECLogger logger = new SOLNOTECLogger();
 		public SOLNOTECLogger Logger
 		{
 			get { return logger; }
 		}
-		private void setLogger(SOLNOTECLogger n)
+		private void setLogger(SOLNOTECLogger value)
 		{
-			logger = n;
+			logger = value;
 		}
 		private string version = "X.X.X";
 		public string driverVersion
 		{
 			get { return version; }
 		}
-		private void setDriverVersion(string n)
+		private void setDriverVersion(string value)
 		{
-			version = n;
+			version = value;
 		}
 		// Init
 		private Assembly driverAssembly;
@@ -78,11 +78,11 @@ namespace SOLNOTEC.License
 			}
 			moduleFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, name);
 			allFlag = new SOLNOTECFileFlag(SOLNOTECLicensePaths.cDebug, SOLNOTECLicensePaths.cAll);
-			foreach (var n in new SOLNOTECFileFlag[] { moduleFlag, allFlag })
+			foreach (var flag in new SOLNOTECFileFlag[] { moduleFlag, allFlag })
 			{
-				n.onException = flagException;
-				n.onChanged = flagChanged;
-				n.Start();
+				flag.onException = flagException;
+				flag.onChanged = flagChanged;
+				flag.Start();
 			}
 		}
 		public void Log(string message)
@@ -92,18 +92,18 @@ namespace SOLNOTEC.License
 		private void syncState()
 		{
 			onConsole?.Invoke("SOLNOTECDebugSwitch.syncState");
-			var n = traceAtStart || (moduleFlag?.isSet ?? false) || (allFlag?.isSet ?? false);
-			if (n == isOn)
+			var on = traceAtStart || (moduleFlag?.isSet ?? false) || (allFlag?.isSet ?? false);
+			if (on == isOn)
 			{
 				return;
 			}
-			CrestronConsole.PrintLine(moduleName + " " + driverVersion + " Trace issue set to " + (n ? "on" : "Off"));
-			setActive(n);
-			if (n)
+			CrestronConsole.PrintLine(moduleName + " " + driverVersion + " Trace issue set to " + (on ? "on" : "Off"));
+			setActive(on);
+			if (on)
 			{
 				startLogger();
 			}
-			onChanged?.Invoke(n);
+			onChanged?.Invoke(on);
 		}
 		private void startLogger()
 		{
@@ -113,17 +113,17 @@ namespace SOLNOTEC.License
 				Logger.displayMessage = printMessage;
 			}
 		}
-		private void flagException(string n, Exception o)
+		private void flagException(string message, Exception e)
 		{
-			onException?.Invoke(n, o);
+			onException?.Invoke(message, e);
 		}
-		private void flagChanged(bool n)
+		private void flagChanged(bool isSet)
 		{
 			syncState();
 		}
-		private void printMessage(string n)
+		private void printMessage(string message)
 		{
-			CrestronConsole.PrintLine(moduleName + " " + n);
+			CrestronConsole.PrintLine(moduleName + " " + message);
 		}
 	}
 }

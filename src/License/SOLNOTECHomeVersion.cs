@@ -59,44 +59,44 @@ namespace SOLNOTEC.License
 			));
 			try
 			{
-				string b = String.Empty;
-				bool q = CrestronConsole.SendControlSystemCommand("version", ref b);
-				Match m = parse(b);
+				string reply = String.Empty;
+				bool sent = CrestronConsole.SendControlSystemCommand("version", ref reply);
+				Match match = parse(reply);
 				onConsole?.Invoke(String.Format(
 					"SOLNOTECHomeVersion.reload: SendControlSystemCommand {0} ({1})",
-					q, m.Success
+					sent, match.Success
 				));
-				if (!m.Success)
+				if (!match.Success)
 				{
 					return;
 				}
-				major = Int32.Parse(m.Groups[2].Value);
-				minor = Int32.Parse(m.Groups[3].Value);
-				current = m.Groups[1].Value;
+				major = Int32.Parse(match.Groups[2].Value);
+				minor = Int32.Parse(match.Groups[3].Value);
+				current = match.Groups[1].Value;
 			}
 			catch (Exception e)
 			{
 				onException?.Invoke("SOLNOTECHomeVersion.reload", e);
 			}
 		}
-		private static Match parse(string s)
+		private static Match parse(string reply)
 		{
 			onConsole?.Invoke("SOLNOTECHomeVersion.parse");
-			Match b = Match.Empty;
-			foreach (string p in new string[]
+			Match match = Match.Empty;
+			foreach (string label in new string[]
 				{
 					"Firmware Version:",
 					"Current Version:",
 				}
 			)
 			{
-				b = Regex.Match(s ?? String.Empty, Regex.Escape(p) + @"\D*((\d+)\.(\d+)(?:\.\d+)*)");
-				if (b.Success)
+				match = Regex.Match(reply ?? String.Empty, Regex.Escape(label) + @"\D*((\d+)\.(\d+)(?:\.\d+)*)");
+				if (match.Success)
 				{
 					break;
 				}
 			}
-			return b;
+			return match;
 		}
 	}
 }
