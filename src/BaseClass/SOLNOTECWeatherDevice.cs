@@ -172,7 +172,7 @@ namespace SOLNOTEC.BaseClass
         public override string ToString()
         {
             // return the device values
-            return $"ID={this.ID}, Name={this.Name}, Temp={((this.hasTemperature) ? string.Format("{0:F1}°", this.temperature) : "n/a")}, Humidity={((this.hasHumidity) ? string.Format("{0:F1}%", this.humidity) : "n/a")}, Wind={((this.hasWind) ? string.Format("{0:F1}/{1:F1}km/h, {2}°", this.windSpeed, this.windGust, this.windDirection) : "n/a")}, Rain={((this.hasRain) ? string.Format("{0}, {1:F1}mm", this.isRaining, this.rainToday) : "n/a")}, Lightning={string.Format("{0}", (this.hasLightning) ? string.Format("{0} strikes/{1}km", this.lightningCount, this.lightningDistance) : "n/a")}, Forecast={this.forecast.Count}";
+            return $"ID={this.ID}, Name={this.Name}, Temp={((this.hasTemperature) ? string.Format("{0:F1}°", this.temperature) : "n/a")}, Humidity={((this.hasHumidity) ? string.Format("{0:F1}%", this.humidity) : "n/a")}, Wind={((this.hasWind) ? string.Format("{0:F1}/{1:F1}km/h, {2}°", this.windSpeed, this.windGust, this.windDirection) : "n/a")}, Rain={((this.hasRain) ? string.Format("{0}, {1:F1}mm", this.isRaining, this.rainToday) : "n/a")}, Lightning={((this.hasLightning) ? string.Format("{0} strikes/{1}km", this.lightningCount, this.lightningDistance) : "n/a")}, Forecast={this.forecast.Count}";
         }
 
         #endregion

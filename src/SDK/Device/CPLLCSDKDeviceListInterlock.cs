@@ -11,7 +11,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"{this.awk().Name} Name:{item} Number:{number.ToString()}");
+            onConsole?.Invoke($"{this.awk().Name} Name:{item} Number:{number}");
             return new CPLLCSDKExtensionUIListInterlock(this.dta(), this.dtb().coverType, 100, item, number);
         }
 
